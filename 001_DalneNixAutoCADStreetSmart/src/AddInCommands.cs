@@ -54,7 +54,7 @@ namespace DalneNix.AutoCAD.StreetSmart
         public const string CommandNameStreetSmartOverlayOnShort = "STRSMLAYON";
         public const string CommandNameStreetSmartOverlayOnLong = "STREETSMARTOVERLAYON";
 
-        public const string CommandNameStreetSmartOverlayOff = "StreetSmartMeasureOff";
+        public const string CommandNameStreetSmartOverlayOff = "StreetSmartOverlayOff";
         public const string CommandNameStreetSmartOverlayOffShort = "STRSMLAYOFF";
         public const string CommandNameStreetSmartOverlayOffLong = "STREETSMARTOVERLEYOFF";
 
@@ -209,7 +209,7 @@ namespace DalneNix.AutoCAD.StreetSmart
             LaunchStreetSmartOverlay(toggle, Messagehandler);
         }
 
-        [CommandMethod(CommandNameStreetSmartMeasurementOn)]
+        [CommandMethod(CommandNameStreetSmartOverlayOn)]
         public static void StreetSmartOverlayOn(MessageHandler Messagehandler)
         {
             LaunchStreetSmartOverlay(true, Messagehandler);

@@ -105,6 +105,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
                 if (toggle)  // Load recordings
                 {
+                    ConeState.ShowWithRecordings();
                     await _recordingsViewModel.LoadRecordingsAsync();
                     // Runs only after loading has completed.
                     _recordingsViewModel.UpdateRecordings();
@@ -114,6 +115,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 {
                     CancellationTokenSource ctsRec = new CancellationTokenSource();
                     _recordingsViewModel.ReleaseRecordings();
+                    ConeState.HideWithRecordings();
                 }
             }
             catch (System.Exception exc)

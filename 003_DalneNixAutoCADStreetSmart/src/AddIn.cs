@@ -927,6 +927,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                     {
                         rb3.LargeImage = ssssdlIcon;
                     }
+                    ribbonPanelSource.Items.Add(rb3);
                 }
 
                 // StreetSmart Help button

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace DalneNix.AutoCAD.StreetSmart.Utils
 {
-    using GeoAPI.CoordinateSystems.Transformations;
+    using ProjNet.CoordinateSystems.Transformations;
     using NetTopologySuite.Geometries;
 
     /// <summary>
