@@ -162,8 +162,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Transaction TopTransaction => open.Count == 0 ? null : open.Peek();
 
-        public int NumberOfActiveTransactions => open.Count;
-
         public Transaction StartTransaction()
         {
             var transaction = new Transaction(this);
@@ -350,8 +348,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<Point2d> vertices = new List<Point2d>();
 
         public bool Closed { get; set; }
-
-        public double Elevation { get; set; }
 
         public int NumberOfVertices => vertices.Count;
 
