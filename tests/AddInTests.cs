@@ -18,12 +18,13 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
         [Fact]
         public void InitializeLogsItsStartAndCreatesTheMessageHandler()
         {
+            string logFile = Path.Combine(Path.GetTempPath(), "DalneNix.AutoCAD.StreetSmart.StreetSmart_2023_log.txt");
+            File.Delete(logFile);
             var addIn = new AddIn();
             addIn.Initialize();
 
             Assert.NotNull(addIn.Messagehandler);
-            string log = File.ReadAllText(Path.Combine(Logger.LogFolder, Logger.LogFileName));
-            Assert.Contains("Start loading Extension", log);
+            Assert.Contains("Start loading Extension", File.ReadAllText(logFile));
             addIn.Terminate();
         }
 

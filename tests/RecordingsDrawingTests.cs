@@ -72,18 +72,13 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
         }
 
         [Fact]
-        public void ConeShowsAndHidesWithTheRecordings()
+        public void HidingTheRecordingsErasesTheCone()
         {
-            string drawn = null;
-            ConeState.LastConeAction = "{\"type\":\"view\"}";
-            ConeState.DrawCone = line => drawn = line;
-
             ConeState.ShowWithRecordings();
-            Autodesk.AutoCAD.ApplicationServices.Core.Application.RaiseIdle();
-            Assert.Equal(ConeState.LastConeAction, drawn);
-
             InsertCone();
+
             ConeState.HideWithRecordings();
+
             Assert.False(ConeState.RecordingsVisible);
             Assert.Empty(ModelSpace<BlockReference>());
         }

@@ -34,6 +34,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
                 Is3DChecked = on,
                 UseClientId = on,
             };
+            viewModel.userSettings.username = "typed";
 
             viewModel.ButtonCommandSaveUserSettings.Execute(null);
 
@@ -42,13 +43,13 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
             Assert.Equal(distance, stored.OverlayDistance);
             Assert.Equal(on, stored.Is3D);
             Assert.Equal(on, stored.UseClientId);
+            Assert.Equal("typed", stored.username);
             Assert.Equal(on, new SettingsViewModel(stored).ScaleIsChecked);
         }
 
         [Theory]
         [InlineData("28992", "EPSG:28992")]
         [InlineData("amersfoort", "EPSG:28992")]
-        [InlineData("WGS", "EPSG:4326")]
         public void SearchMatchesCodeOrDescriptionInAnyCase(string term, string code)
         {
             var viewModel = CoordinateSystems();

@@ -89,12 +89,19 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
         }
 
         [Fact]
-        public void EmptyPointCoordinatesAreReadAsNone()
+        public void AMeasurementsNewReportReplacesWhatItDrewAndOthersStay()
         {
-            var feature = JsonConvert.DeserializeObject<PointFeature>("{\"geometry\":{\"type\":\"Point\",\"coordinates\":{}}}");
+            var handler = new MessageHandler(new UserSettings());
+            string Line(string id, string coordinates) => "{\"type\":\"measurement\",\"geojson\":{\"type\":\"FeatureCollection\",\"features\":[" +
+                "{\"type\":\"Feature\",\"geometry\":{\"type\":\"LineString\",\"coordinates\":[" + coordinates + "]},\"properties\":{\"id\":\"" + id + "\"}}]}}";
 
-            Assert.Equal("Point", feature.geometry.type);
-            Assert.Null(feature.geometry.coordinates);
+            handler.HandleMessage(Line("a", "[1,2],[3,4]"));
+            handler.HandleMessage(Line("a", "[1,2],[3,4],[5,6]"));
+            handler.HandleMessage(Line("b", "[7,8],[9,10]"));
+
+            var polylines = ModelSpace<Polyline>();
+            Assert.Equal(new[] { 3, 2 }, polylines.Select(p => p.NumberOfVertices));
+            Assert.Equal(new Point2d(5, 6), polylines[0].GetPoint2dAt(2));
         }
 
         [Fact]

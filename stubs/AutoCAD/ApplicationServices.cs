@@ -79,22 +79,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool Changed { get; }
     }
 
+    /// <summary>Only the host raises these; no message is modelled here.</summary>
     public class PreTranslateMessageEventArgs : EventArgs
     {
-        /// <summary>Kept as object, so the event can be subscribed where WPF is missing.</summary>
-        private readonly object message;
-
-        public PreTranslateMessageEventArgs(System.Windows.Interop.MSG message)
-        {
-            this.message = message;
-        }
-
-        public System.Windows.Interop.MSG Message => (System.Windows.Interop.MSG)message;
+        public System.Windows.Interop.MSG Message => default;
     }
 
     public class CommandEventArgs : EventArgs
     {
-        public string GlobalCommandName { get; set; }
     }
 
     public sealed class DocumentCollection
@@ -116,12 +108,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         internal Document(string name)
         {
-            Name = name;
             Database = new Database(true, false);
             Editor = new Editor(this);
         }
-
-        public string Name { get; }
 
         public Database Database { get; }
 

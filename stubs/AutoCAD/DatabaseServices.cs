@@ -45,10 +45,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly List<ObjectId> ids = new List<ObjectId>();
 
-        public int Count => ids.Count;
-
-        public ObjectId this[int index] => ids[index];
-
         public void Add(ObjectId id) => ids.Add(id);
 
         public IEnumerator<ObjectId> GetEnumerator() => ids.GetEnumerator();
@@ -263,7 +259,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId AppendEntity(Entity entity)
         {
             entity.AddTo(Database);
-            entity.BlockId = ObjectId;
             entities.Add(entity);
             return entity.ObjectId;
         }
@@ -291,8 +286,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Layer { get; set; } = "0";
 
         public Color Color { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
-
-        public ObjectId BlockId { get; internal set; }
 
         public void SetDatabaseDefaults()
         {
@@ -361,13 +354,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public Circle(Point3d center, Vector3d normal, double radius)
         {
-            Center = center;
-            Normal = normal;
             Radius = radius;
         }
 
-        public Point3d Center { get; set; }
-        public Vector3d Normal { get; set; }
         public double Radius { get; set; }
     }
 

@@ -12,12 +12,10 @@ namespace Autodesk.Gis.Map.Platform
     {
         private static readonly AcMapMap Current = new AcMapMap();
 
-        /// <summary>The drawing's coordinate system as WKT, as the host's assign command sets it.</summary>
-        public string MapSRS { get; set; } = "";
-
         public static AcMapMap GetCurrentMap() => Current;
 
-        public string GetMapSRS() => MapSRS;
+        /// <summary>The drawing's coordinate system as WKT; none is assigned here.</summary>
+        public string GetMapSRS() => "";
 
         /// <summary>Drawing units per screen metre, from the active view and the screen size.</summary>
         public double GetViewScale()

@@ -30,7 +30,6 @@ namespace Autodesk.Windows
 
     public enum RibbonItemSize
     {
-        Standard,
         Large
     }
 
@@ -52,25 +51,11 @@ namespace Autodesk.Windows
     {
         public bool IsCheckable { get; set; }
         public ICommand CommandHandler { get; set; }
-
-        /// <summary>What the host does when the button is pressed.</summary>
-        public virtual void Click()
-        {
-            if (CommandHandler != null && CommandHandler.CanExecute(this))
-                CommandHandler.Execute(this);
-        }
     }
 
     public class RibbonToggleButton : RibbonButton
     {
         public bool IsChecked { get; set; }
-
-        /// <summary>The check flips before the command runs.</summary>
-        public override void Click()
-        {
-            IsChecked = !IsChecked;
-            base.Click();
-        }
     }
 
     public class RibbonPanelSource

@@ -42,7 +42,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Core.Forms
                     var result = await ViewerLogin.LoginAsync(url, redirectUri);
                     if (result.Error != null)
                     {
-                        MessageBox.Show(result.ErrorDescription ?? result.Error, "Sign in", MessageBoxButton.OK, MessageBoxImage.Error);
+                        MessageBox.Show(string.IsNullOrEmpty(result.ErrorDescription) ? result.Error : result.ErrorDescription, "Sign in", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     else if (result.Code != null && result.State == expectedState)
                     {

@@ -71,7 +71,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
         {
             _viewModel.ScaleIsChecked = tbScale.IsChecked.Value;
             _viewModel.OverlayIsChecked = tbOverlay.IsChecked.Value;
-            _viewModel.Is3DChecked = tbDimension3D.IsChecked.Value;
+            _viewModel.Is3DChecked = tbDimension2D.IsChecked == false;
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -86,9 +86,11 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
                 passwordBox.Password = _viewModel.userSettings.password;
             }     
 
-            tbScaleR.IsChecked = _viewModel.ScaleIsChecked;
-            tbOverlayR.IsChecked = _viewModel.OverlayIsChecked;
-            tbDimension3D.IsChecked = _viewModel.Is3DChecked;
+            // Each switch's change rewrites all three flags, so the stored ones are read first.
+            bool scale = _viewModel.ScaleIsChecked, overlay = _viewModel.OverlayIsChecked, is3D = _viewModel.Is3DChecked;
+            tbScale.IsChecked = scale;
+            tbOverlay.IsChecked = overlay;
+            tbDimension2D.IsChecked = !is3D;
         }
 
         /// <summary>
@@ -381,6 +383,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
             // Update UseClientId checkbox value in viewModel   
             _viewModel.userSettings.CyclomediaAccessToken = accessToken;
             _viewModel.userSettings.UseClientId = true;
+            _viewModel.UseClientId = true;
             _viewModel.userSettings.SaveSettings();
 
             Logger.LogAction(Logger.LogLev.LogInformation, "Access token saved successfully.");

@@ -26,6 +26,8 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
         private const string ConeBlockName = "Cone";
 
         private readonly ConcurrentQueue<string> received = new ConcurrentQueue<string>();
+        /// <summary>What each measurement, by its id, drew last.</summary>
+        private readonly Dictionary<string, ObjectId[]> measured = new Dictionary<string, ObjectId[]>();
         private Process viewer;
 
         /// <summary>
@@ -160,23 +162,41 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
         }
 
         /// <summary>
-        /// Draws a point measurement as points and a line measurement as polylines.
+        /// Draws a point measurement as points and a line measurement as polylines, in place of
+        /// what the same measurements drew before.
         /// </summary>
         private void DrawMeasurement(string geojson)
         {
             var generic = JsonConvert.DeserializeObject<MeasurementGenericClass>(geojson);
             string type = generic?.features?.FirstOrDefault()?.geometry?.type;
-            Draw((database, transaction, modelSpace) =>
+            var owners = new List<string>();
+            var drawn = Draw((database, transaction, modelSpace) =>
             {
                 var entities = new List<Entity>();
+                void Replace(string id)
+                {
+                    if (id != null && measured.Remove(id, out var old))
+                    {
+                        foreach (var objectId in old.Where(o => !o.IsErased))
+                        {
+                            transaction.GetObject(objectId, OpenMode.ForWrite).Erase();
+                        }
+                    }
+                }
+                void Add(string id, Entity entity)
+                {
+                    owners.Add(id);
+                    entities.Add(entity);
+                }
                 if (type == "Point")
                 {
                     foreach (var feature in JsonConvert.DeserializeObject<MeasurementPointClass>(geojson).features)
                     {
+                        Replace(feature.properties?.id);
                         var coordinates = feature.geometry?.coordinates;
                         if (feature.geometry?.type == "Point" && coordinates != null && coordinates.Count >= 2)
                         {
-                            entities.Add(new DBPoint(ToPoint(coordinates)));
+                            Add(feature.properties?.id, new DBPoint(ToPoint(coordinates)));
                         }
                     }
                 }
@@ -184,6 +204,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
                 {
                     foreach (var feature in JsonConvert.DeserializeObject<MeasurementLineClass>(geojson).features)
                     {
+                        Replace(feature.properties?.id);
                         var polyline = new Polyline();
                         foreach (var coordinate in feature.geometry?.coordinates ?? new List<List<object>>())
                         {
@@ -192,12 +213,16 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
                         }
                         if (polyline.NumberOfVertices >= 2)
                         {
-                            entities.Add(polyline);
+                            Add(feature.properties?.id, polyline);
                         }
                     }
                 }
                 return entities;
             });
+            foreach (var group in drawn.Select((objectId, i) => (Owner: owners[i], objectId)).Where(d => d.Owner != null).GroupBy(d => d.Owner))
+            {
+                measured[group.Key] = group.Select(d => d.objectId).ToArray();
+            }
         }
 
         private static Point3d ToPoint(List<object> coordinate)
@@ -208,10 +233,11 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
 
         /// <summary>
         /// Appends the entities that create makes to model space, on the recordings' layer, in one
-        /// transaction of the active drawing.
+        /// transaction of the active drawing, and gives their ids in that order.
         /// </summary>
-        private static void Draw(Func<Database, Transaction, BlockTableRecord, IEnumerable<Entity>> create)
+        private static List<ObjectId> Draw(Func<Database, Transaction, BlockTableRecord, IEnumerable<Entity>> create)
         {
+            var ids = new List<ObjectId>();
             var document = Application.DocumentManager.MdiActiveDocument;
             var database = document.Database;
             using (document.LockDocument())
@@ -223,11 +249,12 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
                 foreach (var entity in create(database, transaction, modelSpace).ToList())
                 {
                     entity.Layer = LayerName;
-                    modelSpace.AppendEntity(entity);
+                    ids.Add(modelSpace.AppendEntity(entity));
                     transaction.AddNewlyCreatedDBObject(entity, true);
                 }
                 transaction.Commit();
             }
+            return ids;
         }
     }
 }
