@@ -83,6 +83,56 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
             Assert.Empty(ModelSpace<BlockReference>());
         }
 
+        [Fact]
+        public void MarkersAndConeAreErasedBesideAnEntityOnALockedLayer()
+        {
+            var db = Document.Database;
+            using (var transaction = db.TransactionManager.StartTransaction())
+            {
+                LayerManager.CreateLayer(db, transaction, "Locked", Color.FromColorIndex(ColorMethod.ByAci, 1));
+                var blockTable = (BlockTable)transaction.GetObject(db.BlockTableId, OpenMode.ForRead);
+                var modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                var circle = new Circle(new Point3d(), Vector3d.ZAxis, 1) { Layer = "Locked" };
+                modelSpace.AppendEntity(circle);
+                transaction.AddNewlyCreatedDBObject(circle, true);
+                transaction.Commit();
+            }
+            LockLayer("Locked");
+            InsertMarkers(new Point3d(1, 2, 3));
+            ConeState.ShowWithRecordings();
+            InsertCone();
+
+            new RecordingsViewModel(new ApplicationSettings(), new UserSettings()).ReleaseRecordings();
+            ConeState.HideWithRecordings();
+
+            Assert.Empty(ModelSpace<BlockReference>());
+            Assert.Single(ModelSpace<Circle>());
+        }
+
+        [Fact]
+        public void OnALockedMarkerLayerNeitherEraseNorRebuildLeavesAHalfDoneMarker()
+        {
+            InsertMarkers(new Point3d(1, 2, 3), new Point3d(4, 5, 6));
+            LockLayer("Cyclomedia");
+
+            MarkerBlock.EraseBlockReferences("Marker", true);
+            Assert.Throws<Autodesk.AutoCAD.Runtime.Exception>(() => InsertMarkers(new Point3d(7, 8, 9)));
+
+            Assert.Equal(2, ModelSpace<BlockReference>().Count);
+            Assert.IsType<Circle>(BlockEntities("Marker")[0]);
+        }
+
+        private void LockLayer(string name)
+        {
+            var db = Document.Database;
+            using (var transaction = db.TransactionManager.StartTransaction())
+            {
+                var layerTable = (LayerTable)transaction.GetObject(db.LayerTableId, OpenMode.ForRead);
+                ((LayerTableRecord)transaction.GetObject(layerTable[name], OpenMode.ForWrite)).IsLocked = true;
+                transaction.Commit();
+            }
+        }
+
         private void InsertCone()
         {
             var db = Document.Database;

@@ -33,6 +33,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
                 OverlayIsChecked = on,
                 Is3DChecked = on,
                 UseClientId = on,
+                ClientId = "typed client",
             };
             viewModel.userSettings.username = "typed";
 
@@ -44,6 +45,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
             Assert.Equal(on, stored.Is3D);
             Assert.Equal(on, stored.UseClientId);
             Assert.Equal("typed", stored.username);
+            Assert.Equal("typed client", stored.ClientId);
             Assert.Equal(on, new SettingsViewModel(stored).ScaleIsChecked);
         }
 

@@ -13,6 +13,12 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
     {
         const int TimeoutMs = 60000;
 
+        /// <summary>
+        /// xvfb-run does not wait for its server to end, so each run starts at a new display
+        /// number rather than reach the last one's server while it is still going down.
+        /// </summary>
+        static int displayNumber = 100 + Environment.ProcessId % 1000 * 10;
+
         [Theory]
         [InlineData("--login http://localhost/cb?code=a%20b&state=s1 http://localhost/cb", "code=a%20b&state=s1", 0)]
         [InlineData("--login http://localhost/cb?error=access_denied http://localhost/cb", "error=access_denied&error_description=", 1)]
@@ -27,7 +33,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
             };
-            foreach (var arg in new[] { "-a", "mono", exe })
+            foreach (var arg in new[] { "-a", "-n", (displayNumber++).ToString(), "mono", exe })
                 psi.ArgumentList.Add(arg);
             foreach (var arg in args.Split(' '))
                 psi.ArgumentList.Add(arg);

@@ -157,6 +157,8 @@ namespace DalneNix.AutoCAD.StreetSmart
             else
             {
                 // Create Ribbon Directly
+                userSettings = new UserSettings();
+                Messagehandler = new MessageHandler(userSettings);
                 CreateRibbon();
             }
         }
@@ -170,13 +172,14 @@ namespace DalneNix.AutoCAD.StreetSmart
         /// This can fire once per ribbon item being initialised. It keeps firing until CreateRibbon
         /// reaches its unsubscribe step. If no document is active, CreateRibbon returns early and
         /// the handler stays attached for the next event. A new UserSettings and MessageHandler are
-        /// built on each such call.
+        /// built on each such call; the previous MessageHandler is disposed.
         /// </summary>
         void ComponentManager_ItemInitialized(object sender, RibbonItemEventArgs e)
         {
             {
                 userSettings = new UserSettings();
                 CreateRibbon();
+                Messagehandler?.Dispose();
                 Messagehandler = new MessageHandler(userSettings);
             }
         }
@@ -454,6 +457,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                     RibBtnStreetSmartAI.Orientation = System.Windows.Controls.Orientation.Vertical;
                     RibBtnStreetSmartAI.Size = RibbonItemSize.Large;
                     RibBtnStreetSmartAI.CommandHandler = new RibbonCommandHandlerStreetSmartHelp();
+                    pnlSrcPrimary.Items.Add(RibBtnStreetSmartAI);
                 }
 
                 if (RibPanel.FindItem(AddIn.ButtonInternalNameStreetSmartHelp, true) == null)

@@ -56,7 +56,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
         public const string CommandNameStreetSmartOverlayOff = "StreetSmartOverlayOff";
         public const string CommandNameStreetSmartOverlayOffShort = "STRSMLAYOFF";
-        public const string CommandNameStreetSmartOverlayOffLong = "STREETSMARTOVERLEYOFF";
+        public const string CommandNameStreetSmartOverlayOffLong = "STREETSMARTOVERLAYOFF";
 
         public const string CommandNameStreetSmartHelp = "StreetSmartHelp";
         public const string CommandNameStreetSmartShortHelp = "STRSMHelp";

@@ -165,6 +165,8 @@ namespace DalneNix.AutoCAD.StreetSmart
         {
             try
             {
+                // The previous hidden window and its handle are released first.
+                _messageHandlerWindow?.Close();
                 _messageHandlerWindow = new MessageHandlerWindow();
                 _streetsmartpanorama = new StreetSmartViewModel(ApplicationSettings, UserSettings);
                 // EnsureHandle creates the native window handle without showing the window. The

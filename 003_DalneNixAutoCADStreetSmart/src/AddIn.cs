@@ -428,6 +428,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
         private bool ribbonInitialized = false;
         private bool idleHandlerAttached;
+        private bool themeHandlerAttached;
 
         /// <summary>
         /// Create ribbon menu and panel when Ribbon is initialized.
@@ -439,7 +440,8 @@ namespace DalneNix.AutoCAD.StreetSmart
             this.userSettings = new UserSettings();
             this.CreateRibbon();
 
-            // Messagehandler updates when settings changed.
+            // Messagehandler updates when settings changed; the one it replaces is disposed.
+            this.Messagehandler?.Dispose();
             this.Messagehandler = new MessageHandler(this.userSettings);
         }
 
@@ -494,8 +496,8 @@ namespace DalneNix.AutoCAD.StreetSmart
         {
             try
             {
-                // Only attempt when UI is ready
-                if (Autodesk.Windows.ComponentManager.Ribbon != null)
+                // Only attempt when UI is ready and a drawing is open, as CreateRibbon needs one
+                if (Autodesk.Windows.ComponentManager.Ribbon != null && Application.DocumentManager.MdiActiveDocument != null)
                 {
                     this.CreateRibbon();
                     // Once created, stop listening for idle events
@@ -960,13 +962,17 @@ namespace DalneNix.AutoCAD.StreetSmart
                 // Determine the appropriate icon suffix based on the current theme
                 CheckTheme();
 
-                // Listen to COLORTHEME changes (light/dark mode)
-                Application.SystemVariableChanged += (s, e) => {
-                    if (e.Name == "COLORTHEME" && e.Changed == true)
-                    {
-                        CheckTheme();
-                    }
-                };
+                // Listen to COLORTHEME changes (light/dark mode), once for all later calls
+                if (!themeHandlerAttached)
+                {
+                    themeHandlerAttached = true;
+                    Application.SystemVariableChanged += (s, e) => {
+                        if (e.Name == "COLORTHEME" && e.Changed == true)
+                        {
+                            CheckTheme();
+                        }
+                    };
+                }
 
                 // De-subscribe from the ItemInitialized event if we used it
                 if (ribbonInitialized == true)

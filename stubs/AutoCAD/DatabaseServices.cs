@@ -82,6 +82,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void UpgradeOpen()
         {
+            (this as Entity)?.CheckLayerUnlocked();
         }
 
         public void Dispose()
@@ -109,6 +110,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception("eNullObjectId");
             if (id.IsErased)
                 throw new Runtime.Exception("eWasErased");
+            if (mode == OpenMode.ForWrite)
+                (id.Target as Entity)?.CheckLayerUnlocked();
             return id.Target;
         }
 
@@ -243,6 +246,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class LayerTableRecord : SymbolTableRecord
     {
         public Color Color { get; set; }
+
+        public bool IsLocked { get; set; }
     }
 
     public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -290,6 +295,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetDatabaseDefaults()
         {
             Layer = "0";
+        }
+
+        /// <summary>An entity on a locked layer cannot be opened for write.</summary>
+        internal void CheckLayerUnlocked()
+        {
+            var layers = (LayerTable)Database?.LayerTableId.Target;
+            if (layers != null && layers.Has(Layer) && ((LayerTableRecord)layers[Layer].Target).IsLocked)
+                throw new Runtime.Exception("eOnLockedLayer");
         }
     }
 

@@ -59,6 +59,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
         /// <param name="e">EventArgs e.</param>
         private void Window_Closed(object sender, EventArgs e)
         {
+            listener?.Close();
             if (OnWindow_Closed != null)
                 OnWindow_Closed(sender, e);
         }
@@ -297,7 +298,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
                                 "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            var httpClient = new HttpClient();
+            using var httpClient = new HttpClient();
             var formData = new Dictionary<string, string>
             {
                 { "client_id", clientId },
@@ -311,7 +312,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Forms
 
             try
             {
-                var response = await httpClient.PostAsync(cyclomediaTokenUrl, content);
+                using var response = await httpClient.PostAsync(cyclomediaTokenUrl, content);
 
                 if (response.IsSuccessStatusCode)
                 {

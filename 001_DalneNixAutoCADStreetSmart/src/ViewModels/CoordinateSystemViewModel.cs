@@ -76,13 +76,13 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 IsLoading = true;
 
                 // Create HTTP client with basic auth
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 // ASCII encoding turns any non-ASCII character in the credentials into '?'.
                 var byteArray = Encoding.ASCII.GetBytes($"{username}:{password}");
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray));
 
                 // Get the API response
-                var response = await client.GetAsync(ApiUrl);
+                using var response = await client.GetAsync(ApiUrl);
                 response.EnsureSuccessStatusCode();
                 var content = await response.Content.ReadAsStringAsync();
 
@@ -92,12 +92,14 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 // enumeration order is not guaranteed, so list order is unspecified.
                 var epsgCodes = new HashSet<EpsgCodeInfo>();
 
-                // Only FeatureType and OtherSRS elements in this exact namespace are read, so a
-                // response using another WFS namespace yields an empty list.
-                var featureTypes = doc.Descendants(XName.Get("FeatureType", "http://www.opengis.net/wfs"));
+                // FeatureType with OtherSRS (WFS 1.x namespace) or OtherCRS (WFS 2.0 namespace), as
+                // the server answers with the first version of ACCEPTVERSIONS that it supports.
+                var featureTypes = doc.Descendants(XName.Get("FeatureType", "http://www.opengis.net/wfs"))
+                    .Concat(doc.Descendants(XName.Get("FeatureType", "http://www.opengis.net/wfs/2.0")));
                 foreach (var featureType in featureTypes)
                 {
-                    var otherSrsElements = featureType.Elements(XName.Get("OtherSRS", "http://www.opengis.net/wfs"));
+                    var otherSrsElements = featureType.Elements(XName.Get("OtherSRS", "http://www.opengis.net/wfs"))
+                        .Concat(featureType.Elements(XName.Get("OtherCRS", "http://www.opengis.net/wfs/2.0")));
                     foreach (var otherSrsElement in otherSrsElements)
                     {
                         var epsgCode = otherSrsElement.Value;

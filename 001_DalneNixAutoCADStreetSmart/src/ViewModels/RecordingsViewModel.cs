@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -41,7 +42,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// </summary>
         string _mapExtent;
         /// <summary>
-        /// Set by UpdateRecordingsHandler the first time it handles a message.
+        /// Set by UpdateRecordingsHandler while it handles a message, and cleared when that call ends.
         /// </summary>
         bool _isUpdated;
 
@@ -186,7 +187,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
 
             string wfsRequestUrl = urlBuilder.BuildUrl();
             string wfsRequestUrlTouseIfGetBBOXFails = "https://atlasapi.cyclomedia.com/recording/wfs?version=1.1.0&service=WFS&Request=GetFeature&typeName=atlas:Recording&srsName=EPSG:4326&BBOX=" + GetBoundingBox() + "&FILTER=<Filter><ogc:PropertyIsNull><ogc:PropertyName>expiredAt</ogc:PropertyName></ogc:PropertyIsNull></Filter>";
-            HttpClient httpClient = new HttpClient();
+            using HttpClient httpClient = new HttpClient();
 
             if (!UserSettings.UseClientId)
             {
@@ -316,6 +317,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                             // Any exception discards the layer, the block definition and every
                             // marker created in this transaction together.
                             tr.Abort();
+                            Logger.LogAction(Logger.LogLev.LogError, $"Error: {ex.Message}");
                         }
                     }
                 }
@@ -367,10 +369,10 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             string username = UserSettings.username;
             string password = UserSettings.password;
 
-            // Basic authentication is used here whatever UseClientId holds.
-            HttpClient httpClient = new HttpClient();
+            // Basic authentication is used unless UseClientId is set; then the bearer token is sent.
+            using HttpClient httpClient = new HttpClient();
             byte[] authBytes = Encoding.ASCII.GetBytes(username + ":" + password);
-            httpClient.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(authBytes));
+            httpClient.DefaultRequestHeaders.Authorization = UserSettings.UseClientId ? new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", UserSettings.CyclomediaAccessToken) : new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", Convert.ToBase64String(authBytes));
 
             var response = await httpClient.GetAsync(wfsRequestUrl);
             var result = await response.Content.ReadAsStringAsync();
@@ -479,7 +481,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 double angleInDegrees = angleInRadians * (180 / Math.PI);
 
                 // Calculate the vertical offset for x-axis adjustments
-                double yOffset = Math.Sin(angleInDegrees) * (ss.Y / 2);
+                double yOffset = Math.Sin(angleInRadians) * (ss.Y / 2);
 
                 // Construct the string with the corner points of bounding box
                 string bbox1 = "";
@@ -489,15 +491,15 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     // In plan view the view direction lies along Z, so the angle is 0 and yOffset
                     // is 0, and both branches give the same box.
-                    bbox1 = Math.Round(start.X, 4) + ", " + Math.Round(end.Y - yOffset, 4);
-                    bbox2 = Math.Round(end.X, 4) + ", " + Math.Round(start.Y + yOffset, 4);
+                    bbox1 = Math.Round(start.X, 4).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(end.Y - yOffset, 4).ToString(CultureInfo.InvariantCulture);
+                    bbox2 = Math.Round(end.X, 4).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(start.Y + yOffset, 4).ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
-                    // Coordinates are rounded to four decimals and concatenated with the current
+                    // Coordinates are rounded to four decimals and concatenated with the invariant
                     // culture's number format.
-                    bbox1 = Math.Round(start.X, 4) + ", " + Math.Round(end.Y, 4);
-                    bbox2 = Math.Round(end.X, 4) + ", " + Math.Round(start.Y, 4);
+                    bbox1 = Math.Round(start.X, 4).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(end.Y, 4).ToString(CultureInfo.InvariantCulture);
+                    bbox2 = Math.Round(end.X, 4).ToString(CultureInfo.InvariantCulture) + ", " + Math.Round(start.Y, 4).ToString(CultureInfo.InvariantCulture);
                 }
 
                 // Construct the string with the corner points of the bounding box
@@ -535,7 +537,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 currentView.CenterPoint.Y + (currentView.Height / 2)
             );
 
-            return $"{lowerLeft.X}, {lowerLeft.Y}, {upperRight.X}, {upperRight.Y}";
+            return FormattableString.Invariant($"{lowerLeft.X}, {lowerLeft.Y}, {upperRight.X}, {upperRight.Y}");
         }
 
         /// <summary>
@@ -568,27 +570,34 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// <param name="e">The event arguments.</param>
         private async void UpdateViewHandler(object sender, EventArgs e)
         {
-            // In plain AutoCAD this "scale" is the height-to-width ratio from GetViewScale, not a
-            // map scale. For example, a 300 by 600 viewport gives 0.5, which is what gets compared
-            // against RecordingsScale.
-            double currentViewScale = AutoCADHelpers.IsMap3DOrCivil3D() ? _currentMap.GetViewScale() : GetViewScale();
-            // Reloads when the rounded scale differs from the last load or when no mouse button is
-            // held down. While a button is held at an unchanged scale, the button-up branch of
-            // UpdateRecordingsHandler handles the reload instead.
-            if (_viewScale != Math.Round(currentViewScale, 0) || _panning == false)
+            try
             {
-                if (currentViewScale < UserSettings.RecordingsScale)
+                // In plain AutoCAD this scale comes from GetViewScale: the view width per screen
+                // pixel divided by the 0.00028 m standard pixel. It is compared against
+                // RecordingsScale.
+                double currentViewScale = AutoCADHelpers.IsMap3DOrCivil3D() ? _currentMap.GetViewScale() : GetViewScale();
+                // Reloads when the rounded scale differs from the last load or when no mouse button is
+                // held down. While a button is held at an unchanged scale, the button-up branch of
+                // UpdateRecordingsHandler handles the reload instead.
+                if (_viewScale != Math.Round(currentViewScale, 0) || _panning == false)
                 {
-                    // The extent is read inside LoadRecordingsAsync, after this 500 ms wait.
-                    await Task.Delay(500);
-                    await LoadRecordingsAsync();
+                    if (currentViewScale < UserSettings.RecordingsScale)
+                    {
+                        // The extent is read inside LoadRecordingsAsync, after this 500 ms wait.
+                        await Task.Delay(500);
+                        await LoadRecordingsAsync();
 
-                    // Scale and extent are stored only after the load finishes. Events that arrive
-                    // during the 500 ms wait or the request still compare against the previous
-                    // values and can start another load.
-                    _viewScale = Math.Round(currentViewScale, 0);
-                    _mapExtent = AutoCADHelpers.IsMap3DOrCivil3D() ? GetBoundingBox() : GetBoundingBoxPlainAutoCAD();
+                        // Scale and extent are stored only after the load finishes. Events that arrive
+                        // during the 500 ms wait or the request still compare against the previous
+                        // values and can start another load.
+                        _viewScale = Math.Round(currentViewScale, 0);
+                        _mapExtent = AutoCADHelpers.IsMap3DOrCivil3D() ? GetBoundingBox() : GetBoundingBoxPlainAutoCAD();
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogAction(Logger.LogLev.LogError, "Error in UpdateViewHandler: " + ex.Message);
             }
         }
 
@@ -599,25 +608,32 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// <param name="e">The event arguments.</param>
         private async void UpdateCommandHandlerAsync(object sender, CommandEventArgs e)
         {
-            double currentViewScale = AutoCADHelpers.IsMap3DOrCivil3D() ? _currentMap.GetViewScale() : GetViewScale();
-            string boundingBox = AutoCADHelpers.IsMap3DOrCivil3D() ? GetBoundingBox() : GetBoundingBoxPlainAutoCAD();
-            // Reloads only when the unrounded current scale equals the stored rounded one and the
-            // extent string has changed. For example, a stored 1000 matches a current 1000 but not
-            // 1000.4.
-            if (_viewScale == currentViewScale && _mapExtent != boundingBox)
+            try
             {
-                // This local shadows the _currentMap field inside this block only.
-                AcMapMap _currentMap = AcMapMap.GetCurrentMap();
-                int currentViewScaleInt = (int)_currentMap.GetViewScale();
-
-                if (currentViewScale < UserSettings.RecordingsScale)
+                double currentViewScale = AutoCADHelpers.IsMap3DOrCivil3D() ? _currentMap.GetViewScale() : GetViewScale();
+                string boundingBox = AutoCADHelpers.IsMap3DOrCivil3D() ? GetBoundingBox() : GetBoundingBoxPlainAutoCAD();
+                // Reloads only when the current scale, rounded as stored, equals the stored one and the
+                // extent string has changed. For example, a stored 1000 matches a current 1000 and
+                // 1000.4.
+                if (_viewScale == Math.Round(currentViewScale, 0) && _mapExtent != boundingBox)
                 {
-                    await Task.Delay(500);
-                    await LoadRecordingsAsync();
+                    // This local shadows the _currentMap field inside this block only.
+                    AcMapMap _currentMap = AcMapMap.GetCurrentMap();
+                    int currentViewScaleInt = (int)_currentMap.GetViewScale();
 
-                    _viewScale = Math.Round(currentViewScale, 0);
-                    _mapExtent = boundingBox;
+                    if (currentViewScale < UserSettings.RecordingsScale)
+                    {
+                        await Task.Delay(500);
+                        await LoadRecordingsAsync();
+
+                        _viewScale = Math.Round(currentViewScale, 0);
+                        _mapExtent = boundingBox;
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogAction(Logger.LogLev.LogError, "Error in UpdateCommandHandlerAsync: " + ex.Message);
             }
         }
 
@@ -628,15 +644,18 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// <param name="e">The event arguments.</param>
         private async void UpdateRecordingsHandler(object sender, PreTranslateMessageEventArgs e)
         {
+            // Only the invocation that set _isUpdated clears it again, in finally.
+            bool acquiredUpdateLock = false;
             try
             {
-                // Once this is set, every later call returns here, because nothing in this class
-                // sets it back to false.
+                // While a call is still running (for example awaiting a reload), later calls
+                // return here.
                 if (_isUpdated)
                 {
                     return;
                 }
                 _isUpdated = true;
+                acquiredUpdateLock = true;
 
                 // WM_LBUTTONDOWN 513
                 // WM_LBUTTONUP   514
@@ -676,6 +695,11 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             catch (Exception ex)
             {
                 Logger.LogAction(Logger.LogLev.LogError, "Unexpected StreetSmartSetting: " + ex.Message);
+            }
+            finally
+            {
+                if (acquiredUpdateLock)
+                    _isUpdated = false;
             }
         }
 
@@ -730,7 +754,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             try
             {
                 // Construir la URL para la solicitud GetCapabilities con autenticación básica
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 if (!UserSettings.UseClientId)
                 {
                     string username = UserSettings.username;
@@ -819,11 +843,12 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                         {
                             double height = vr.Height;        // Height of view in drawing units
                             double width = vr.Width;        // Width of view in drawing units
-                            // A width of zero makes this division return infinity or NaN instead
-                            // of throwing.
-                            double viewRat = height / width;    // Ratio
+                            Point2d screenSize = (Point2d)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("SCREENSIZE");
+                            // A screen width of zero makes this division return infinity or NaN
+                            // instead of throwing.
+                            double viewScale = width / screenSize.X / 0.00028;    // Scale
 
-                            return viewRat;
+                            return viewScale;
                         }
                     }
                     // Returned when no "*Active" record exists.

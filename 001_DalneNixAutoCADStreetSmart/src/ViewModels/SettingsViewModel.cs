@@ -218,6 +218,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
 				{
 					userSettings.UseClientId = true;
 				}
+				userSettings.ClientId = ClientId;
 				// Runs after every field is set, so the saved state includes all of them.
 				userSettings.SaveSettings();
 			}

@@ -141,10 +141,12 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     foreach (ObjectId entityId in modelSpace)
                     {
-                        if (tr.GetObject(entityId, OpenMode.ForWrite) is Entity entity && entity is BlockReference blockReference)
+                        // Opened for read: other entities may sit on locked layers.
+                        if (tr.GetObject(entityId, OpenMode.ForRead) is Entity entity && entity is BlockReference blockReference)
                         {
                             if (blockReference != null && blockReference.BlockTableRecord == blockId)
                             {
+                                blockReference.UpgradeOpen();
                                 blockReference.Erase();
                             }
                         }

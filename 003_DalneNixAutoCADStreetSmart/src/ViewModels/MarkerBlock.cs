@@ -95,9 +95,10 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             }
             catch (Exception e)
             {
-                // Every exception type is caught and logged here, so the caller's transaction
-                // continues after a failure.
+                // Logged and passed on, so the caller aborts its transaction rather than commit a
+                // half-built marker block.
                 Utils.Logger.LogAction(Logger.LogLev.LogError,"Unexpected Error CreateBlockWithHatch: "+e.Message);
+                throw;
             }
                                
             
@@ -172,10 +173,12 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     foreach (ObjectId entityId in modelSpace)
                     {
-                        if (tr.GetObject(entityId, OpenMode.ForWrite) is Entity entity && entity is BlockReference blockReference)
+                        // Opened for read: other entities may sit on locked layers.
+                        if (tr.GetObject(entityId, OpenMode.ForRead) is Entity entity && entity is BlockReference blockReference)
                         {
                             if (blockReference != null && blockReference.BlockTableRecord == blockId)
                             {
+                                blockReference.UpgradeOpen();
                                 blockReference.Erase();
                             }
                         }
@@ -185,6 +188,9 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             catch (Autodesk.AutoCAD.Runtime.Exception e)
             {
                 Logger.LogAction(Logger.LogLev.LogError, "MarkerBlocks.EraseBlockReferences: " + e.Message);
+                // Passed on, so the caller does not commit or erase the definition while
+                // references remain.
+                throw;
             }
         }
     }

@@ -512,16 +512,17 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 vViewDir = vViewDir.GetNormal();
 
                 Vector3d vWorldZ = Vector3d.ZAxis;
-                double viewShift = (Math.Sin(vViewDir.GetAngleTo(vWorldZ) * (180 / Math.PI)) * (screenSize.Y / 2));
+                double viewShift = (Math.Sin(vViewDir.GetAngleTo(vWorldZ)) * (screenSize.Y / 2));
 
                 string minX = ""; string maxX = "";
-                // The result reads "minX, minY,maxX, maxY", each value rounded to 4 decimals. A
-                // plan view spanning X 100..200 and Y 50..110 gives "100, 50,200, 110". In 3D mode
-                // the Y range is widened by viewShift at both ends.
+                // The result reads "minX, minY,maxX, maxY", each value rounded to 4 decimals, with
+                // a decimal point in any culture. A plan view spanning X 100..200 and Y 50..110
+                // gives "100, 50,200, 110". In 3D mode the Y range is widened by viewShift at both
+                // ends.
                 if (UserSettings.Is3D)
-                { minX = Math.Round(dLowerLeft.X, 4) + ", " + Math.Round(dUpperRight.Y - viewShift, 4); maxX = Math.Round(dUpperRight.X, 4) + ", " + Math.Round(dLowerLeft.Y + viewShift, 4); }
+                { minX = FormattableString.Invariant($"{Math.Round(dLowerLeft.X, 4)}, {Math.Round(dUpperRight.Y - viewShift, 4)}"); maxX = FormattableString.Invariant($"{Math.Round(dUpperRight.X, 4)}, {Math.Round(dLowerLeft.Y + viewShift, 4)}"); }
                 else
-                { minX = Math.Round(dLowerLeft.X, 4) + ", " + Math.Round(dUpperRight.Y, 4); maxX = Math.Round(dUpperRight.X, 4) + ", " + Math.Round(dLowerLeft.Y, 4); }
+                { minX = FormattableString.Invariant($"{Math.Round(dLowerLeft.X, 4)}, {Math.Round(dUpperRight.Y, 4)}"); maxX = FormattableString.Invariant($"{Math.Round(dUpperRight.X, 4)}, {Math.Round(dLowerLeft.Y, 4)}"); }
 
                 return minX + "," + maxX;
             }
@@ -598,7 +599,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                     _currentMap.GetViewScale() : GetViewScale();
 
                 var boundingbox = GetBoundingBox();
-                if (_viewScale == currentViewScale && _mapExtent != boundingbox)
+                if (_viewScale == Math.Round(currentViewScale, 0) && _mapExtent != boundingbox)
                 {
                     if (currentViewScale < UserSettings.RecordingsScale)
                     {

@@ -243,6 +243,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     userSettings.UseClientId = true;
                 }
+                userSettings.ClientId = ClientId;
 
                 // Runs only after every field above is assigned. A failure here is only logged and
                 // is not shown to the user.
