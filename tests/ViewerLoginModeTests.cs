@@ -56,7 +56,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Tests
         static string RepoRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "002_DalneNixAutoCADPanoramaViewerUti")))
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "DalneNix.AutoCAD.PanoramaViewer")))
                 dir = dir.Parent;
             Assert.NotNull(dir);
             return dir.FullName;
