@@ -77,7 +77,7 @@ namespace DalneNix.AutoCAD.StreetSmart
         /// variant with a constant value.
         /// </summary>
         [CommandMethod(CommandNameStreetSmartRecordingsOn)]
-        public static void StreetSmartRecordingsShort()
+        public static void StreetSmartRecordingsOn()
         {
             LaunchStreetSmartRecordings(true);
         }
@@ -89,13 +89,13 @@ namespace DalneNix.AutoCAD.StreetSmart
         }
 
         [CommandMethod(CommandNameStreetSmartRecordingsOnLong)]
-        public static void StreetSmartRecordingsLong()
+        public static void StreetSmartRecordingsOnLong()
         {
             LaunchStreetSmartRecordings(true);
         }
 
         [CommandMethod(CommandNameStreetSmartRecordingsOff)]
-        public static void StreetSmartRecordingsoffShort()
+        public static void StreetSmartRecordingsOff()
         {
             LaunchStreetSmartRecordings(false);
         }
@@ -107,7 +107,7 @@ namespace DalneNix.AutoCAD.StreetSmart
         }
 
         [CommandMethod(CommandNameStreetSmartRecordingsOffLong)]
-        public static void StreetSmartRecordingsoffLong()
+        public static void StreetSmartRecordingsOffLong()
         {
             LaunchStreetSmartRecordings(false);
         }
