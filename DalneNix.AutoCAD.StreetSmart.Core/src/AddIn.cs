@@ -745,161 +745,161 @@ namespace DalneNix.AutoCAD.StreetSmart
                 // Recordings button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameRecordings, true) == null)
                 {
-                    BitmapImage rsIcon = this.GetBitmap("location16.png");
-                    BitmapImage rlIcon = this.GetBitmap("location32.png");
-                    RibbonToggleButton rb1 = new Autodesk.Windows.RibbonToggleButton();
-                    rb1.Id = AddIn.ButtonInternalNameRecordings;
-                    rb1.Text = AddIn.ButtonDisplayNameRecordings;
-                    rb1.ToolTip = AddIn.ButtonTooltipRecordings;
-                    rb1.IsEnabled = true;
-                    rb1.ShowText = true;
+                    BitmapImage smallIcon = this.GetBitmap("location16.png");
+                    BitmapImage largeIcon = this.GetBitmap("location32.png");
+                    RibbonToggleButton button = new Autodesk.Windows.RibbonToggleButton();
+                    button.Id = AddIn.ButtonInternalNameRecordings;
+                    button.Text = AddIn.ButtonDisplayNameRecordings;
+                    button.ToolTip = AddIn.ButtonTooltipRecordings;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
                     // The image is shown only when at least one of the two icons loaded. If both
                     // are missing, the button shows only its text.
-                    rb1.ShowImage = (rsIcon != null || rlIcon != null);
-                    rb1.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb1.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
                     // IsCheckable together with RibbonToggleButton keeps IsChecked, which the
                     // Recordings command handler passes on as the on/off state.
-                    rb1.IsCheckable = true;
-                    rb1.CommandHandler = new RibbonCommandHandlerStreetSmartRecordings();
-                    if (rsIcon != null)
+                    button.IsCheckable = true;
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmartRecordings();
+                    if (smallIcon != null)
                     {
-                        rb1.Image = rsIcon;
+                        button.Image = smallIcon;
                     }
-                    if (rlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb1.LargeImage = rlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb1);
+                    ribbonPanelSource.Items.Add(button);
                 }
                 // System Coordinate 
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameCoordSystem, true) == null)
                 {
-                    BitmapImage ccsIcon = this.GetBitmap("coordinates16.png");
-                    BitmapImage cclIcon = this.GetBitmap("coordinates32.png");
-                    RibbonButton rb1 = new Autodesk.Windows.RibbonButton();
-                    rb1.Id = AddIn.ButtonInternalNameCoordSystem;
-                    rb1.Text = AddIn.ButtonDisplayNameCoordSystem;
-                    rb1.ToolTip = AddIn.ButtonTooltipCoordSystem;
-                    rb1.IsEnabled = true;
-                    rb1.ShowText = true;
-                    rb1.ShowImage = (ccsIcon != null || cclIcon != null);
-                    rb1.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb1.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb1.IsCheckable = true;
-                    rb1.CommandHandler = new RibbonCommandHandlerStreetSmartCoordSystem();
-                    if (ccsIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("coordinates16.png");
+                    BitmapImage largeIcon = this.GetBitmap("coordinates32.png");
+                    RibbonButton button = new Autodesk.Windows.RibbonButton();
+                    button.Id = AddIn.ButtonInternalNameCoordSystem;
+                    button.Text = AddIn.ButtonDisplayNameCoordSystem;
+                    button.ToolTip = AddIn.ButtonTooltipCoordSystem;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.IsCheckable = true;
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmartCoordSystem();
+                    if (smallIcon != null)
                     {
-                        rb1.Image = ccsIcon;
+                        button.Image = smallIcon;
                     }
-                    if (cclIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb1.LargeImage = cclIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb1);
+                    ribbonPanelSource.Items.Add(button);
                 }
                 // Settings button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameSettings, true) == null)
                 {
-                    BitmapImage ssIcon = this.GetBitmap("settings16.png");
-                    BitmapImage ssdlIcon = this.GetBitmap("settings32.png");
-                    RibbonButton rb2 = new Autodesk.Windows.RibbonButton();
-                    rb2.Id = AddIn.ButtonInternalNameSettings;
-                    rb2.Text = AddIn.ButtonDisplayNameSettings;
-                    rb2.ToolTip = AddIn.ButtonTooltipSettings;
-                    rb2.IsEnabled = true;
-                    rb2.ShowText = true;
-                    rb2.ShowImage = (ssIcon != null || ssdlIcon != null);
-                    rb2.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb2.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb2.CommandHandler = new RibbonCommandHandlerStreetSmartSetting();
-                    if (ssIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("settings16.png");
+                    BitmapImage largeIcon = this.GetBitmap("settings32.png");
+                    RibbonButton button = new Autodesk.Windows.RibbonButton();
+                    button.Id = AddIn.ButtonInternalNameSettings;
+                    button.Text = AddIn.ButtonDisplayNameSettings;
+                    button.ToolTip = AddIn.ButtonTooltipSettings;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmartSetting();
+                    if (smallIcon != null)
                     {
-                        rb2.Image = ssIcon;
+                        button.Image = smallIcon;
                     }
-                    if (ssdlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb2.LargeImage = ssdlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb2);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
                 // StreetSmart button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameStreetSmart, true) == null)
                 {
-                    BitmapImage ssIcon = this.GetBitmap("panorama16.png");
-                    BitmapImage ssdlIcon = this.GetBitmap("panorama32.png");
-                    RibbonButton rb2 = new Autodesk.Windows.RibbonButton();
-                    rb2.Id = AddIn.ButtonInternalNameStreetSmart;
-                    rb2.Text = AddIn.ButtonDisplayNameStreetSmart;
-                    rb2.ToolTip = AddIn.ButtonTooltipStreetSmart;
-                    rb2.IsEnabled = true;
-                    rb2.ShowText = true;
-                    rb2.ShowImage = (ssIcon != null || ssdlIcon != null);
-                    rb2.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb2.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb2.CommandHandler = new RibbonCommandHandlerStreetSmart();
-                    if (ssIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("panorama16.png");
+                    BitmapImage largeIcon = this.GetBitmap("panorama32.png");
+                    RibbonButton button = new Autodesk.Windows.RibbonButton();
+                    button.Id = AddIn.ButtonInternalNameStreetSmart;
+                    button.Text = AddIn.ButtonDisplayNameStreetSmart;
+                    button.ToolTip = AddIn.ButtonTooltipStreetSmart;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmart();
+                    if (smallIcon != null)
                     {
-                        rb2.Image = ssIcon;
+                        button.Image = smallIcon;
                     }
-                    if (ssdlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb2.LargeImage = ssdlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb2);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
                 // Measurement button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameMeasurement, true) == null)
                 {
-                    BitmapImage ssIcon = this.GetBitmap("measure16.png");
-                    BitmapImage ssdlIcon = this.GetBitmap("measure32.png");
-                    RibbonToggleButton rb2 = new Autodesk.Windows.RibbonToggleButton();
-                    rb2.Id = AddIn.ButtonInternalNameMeasurement;
-                    rb2.Text = AddIn.ButtonDisplayNameMeasurement;
-                    rb2.ToolTip = AddIn.ButtonTooltipMeasurement;
-                    rb2.IsEnabled = true;
-                    rb2.ShowText = true;
-                    rb2.ShowImage = (ssIcon != null || ssdlIcon != null);
-                    rb2.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb2.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb2.CommandHandler = new RibbonCommandHandlerMeasurement();
-                    if (ssIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("measure16.png");
+                    BitmapImage largeIcon = this.GetBitmap("measure32.png");
+                    RibbonToggleButton button = new Autodesk.Windows.RibbonToggleButton();
+                    button.Id = AddIn.ButtonInternalNameMeasurement;
+                    button.Text = AddIn.ButtonDisplayNameMeasurement;
+                    button.ToolTip = AddIn.ButtonTooltipMeasurement;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.CommandHandler = new RibbonCommandHandlerMeasurement();
+                    if (smallIcon != null)
                     {
-                        rb2.Image = ssIcon;
+                        button.Image = smallIcon;
                     }
-                    if (ssdlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb2.LargeImage = ssdlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb2);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
                 // Overlay button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameOverlay, true) == null)
                 {
-                    BitmapImage ssIcon = this.GetBitmap("layers16.png");
-                    BitmapImage ssdlIcon = this.GetBitmap("layers32.png");
-                    RibbonToggleButton rb3 = new Autodesk.Windows.RibbonToggleButton();
-                    rb3.Id = AddIn.ButtonInternalNameOverlay;
-                    rb3.Text = AddIn.ButtonDisplayNameOverlay;
-                    rb3.ToolTip = AddIn.ButtonTooltipOverlay;
-                    rb3.IsEnabled = true;
-                    rb3.ShowText = true;
-                    rb3.ShowImage = (ssIcon != null || ssdlIcon != null);
-                    rb3.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb3.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb3.CommandHandler = new RibbonCommandHandlerOverlay();
-                    if (ssIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("layers16.png");
+                    BitmapImage largeIcon = this.GetBitmap("layers32.png");
+                    RibbonToggleButton button = new Autodesk.Windows.RibbonToggleButton();
+                    button.Id = AddIn.ButtonInternalNameOverlay;
+                    button.Text = AddIn.ButtonDisplayNameOverlay;
+                    button.ToolTip = AddIn.ButtonTooltipOverlay;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.CommandHandler = new RibbonCommandHandlerOverlay();
+                    if (smallIcon != null)
                     {
-                        rb3.Image = ssIcon;
+                        button.Image = smallIcon;
                     }
-                    if (ssdlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb3.LargeImage = ssdlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb3);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
                 // StreetSmart AI button
@@ -907,55 +907,55 @@ namespace DalneNix.AutoCAD.StreetSmart
                 {
                     // The same 32-pixel file serves as both the small and the large icon for this
                     // button.
-                    BitmapImage ssssIcon = this.GetBitmap("AI32.png");
-                    BitmapImage ssssdlIcon = this.GetBitmap("AI32.png");
-                    RibbonButton rb3 = new Autodesk.Windows.RibbonButton();
-                    rb3.Id = AddIn.ButtonInternalNameStreetSmartAI;
-                    rb3.Text = AddIn.ButtonDisplayNameStreetSmartAI;
-                    rb3.ToolTip = AddIn.ButtonTooltipStreetSmartAI;
-                    rb3.IsEnabled = true;
-                    rb3.ShowText = true;
-                    rb3.ShowImage = (ssssIcon != null || ssssdlIcon != null);
-                    rb3.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb3.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    BitmapImage smallIcon = this.GetBitmap("AI32.png");
+                    BitmapImage largeIcon = this.GetBitmap("AI32.png");
+                    RibbonButton button = new Autodesk.Windows.RibbonButton();
+                    button.Id = AddIn.ButtonInternalNameStreetSmartAI;
+                    button.Text = AddIn.ButtonDisplayNameStreetSmartAI;
+                    button.ToolTip = AddIn.ButtonTooltipStreetSmartAI;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
                     // This button uses the Help handler, so pressing it runs the same command as
                     // Help.
-                    rb3.CommandHandler = new RibbonCommandHandlerStreetSmartHelp();
-                    if (ssssIcon != null)
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmartHelp();
+                    if (smallIcon != null)
                     {
-                        rb3.Image = ssssIcon;
+                        button.Image = smallIcon;
                     }
-                    if (ssssdlIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb3.LargeImage = ssssdlIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb3);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
                 // StreetSmart Help button
                 if (ribbonPanel.FindItem(AddIn.ButtonInternalNameStreetSmartHelp, true) == null)
                 {
-                    BitmapImage helpIcon = this.GetBitmap("help16.png");
-                    BitmapImage helpLargeIcon = this.GetBitmap("help32.png");
-                    RibbonButton rb3 = new Autodesk.Windows.RibbonButton();
-                    rb3.Id = AddIn.ButtonInternalNameStreetSmartHelp;
-                    rb3.Text = AddIn.ButtonDisplayNameStreetSmartHelp;
-                    rb3.ToolTip = AddIn.ButtonTooltipStreetSmartHelp;
-                    rb3.IsEnabled = true;
-                    rb3.ShowText = true;
-                    rb3.ShowImage = (helpIcon != null || helpLargeIcon != null);
-                    rb3.Orientation = System.Windows.Controls.Orientation.Vertical;
-                    rb3.Size = Autodesk.Windows.RibbonItemSize.Large;
-                    rb3.CommandHandler = new RibbonCommandHandlerStreetSmartHelp();
-                    if (helpIcon != null)
+                    BitmapImage smallIcon = this.GetBitmap("help16.png");
+                    BitmapImage largeIcon = this.GetBitmap("help32.png");
+                    RibbonButton button = new Autodesk.Windows.RibbonButton();
+                    button.Id = AddIn.ButtonInternalNameStreetSmartHelp;
+                    button.Text = AddIn.ButtonDisplayNameStreetSmartHelp;
+                    button.ToolTip = AddIn.ButtonTooltipStreetSmartHelp;
+                    button.IsEnabled = true;
+                    button.ShowText = true;
+                    button.ShowImage = (smallIcon != null || largeIcon != null);
+                    button.Orientation = System.Windows.Controls.Orientation.Vertical;
+                    button.Size = Autodesk.Windows.RibbonItemSize.Large;
+                    button.CommandHandler = new RibbonCommandHandlerStreetSmartHelp();
+                    if (smallIcon != null)
                     {
-                        rb3.Image = helpIcon;
+                        button.Image = smallIcon;
                     }
-                    if (helpLargeIcon != null)
+                    if (largeIcon != null)
                     {
-                        rb3.LargeImage = helpLargeIcon;
+                        button.LargeImage = largeIcon;
                     }
-                    ribbonPanelSource.Items.Add(rb3);
+                    ribbonPanelSource.Items.Add(button);
                 }
 
 
