@@ -27,9 +27,9 @@ namespace DalneNix.AutoCAD.PanoramaViewer.Utils
             // Usage:
             //   PanoramaViewer --login  <startUrl> <redirectUri>
             //   PanoramaViewer --logout <signOutUrl>
-            var loggingOut = args[0] == "--login";
+            var loggingIn = args[0] == "--login";
             // With "--login" first, three arguments are required; otherwise two are required.
-            if ((loggingOut && args.Length < 3) || args.Length < 2)
+            if ((loggingIn && args.Length < 3) || args.Length < 2)
             {
                 Logger.LogAction(Logger.LogLev.LogError, "LoginMode: not enough arguments");
                 return 2;
@@ -38,13 +38,13 @@ namespace DalneNix.AutoCAD.PanoramaViewer.Utils
             string startUrl = args[1];
             // This is set only when args[0] is "--login". Without it AddressChanged is not handled
             // and no code is captured.
-            _redirectUri = loggingOut ? args[2] : null;
+            _redirectUri = loggingIn ? args[2] : null;
 
             try
             {
                 using (_form = new Form())
                 {
-                    _form.Text = loggingOut ? "Cyclomedia login" : "Cyclomedia logout";
+                    _form.Text = loggingIn ? "Cyclomedia login" : "Cyclomedia logout";
                     _form.ClientSize = new Size(520, 720);
                     _form.StartPosition = FormStartPosition.CenterScreen;
                     _form.TopMost = true;
@@ -52,7 +52,7 @@ namespace DalneNix.AutoCAD.PanoramaViewer.Utils
 
                     _loadingLabel = new Label
                     {
-                        Text = loggingOut ? "Loading Cyclomedia login…" : "Logging out…",
+                        Text = loggingIn ? "Loading Cyclomedia login…" : "Logging out…",
                         Dock = DockStyle.Fill,
                         TextAlign = ContentAlignment.MiddleCenter,
                         Font = new Font("Segoe UI", 11F),
