@@ -500,13 +500,12 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 Editor editor = _document.Editor;
                 Point2d screenSize = (Point2d)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("SCREENSIZE");
 
-                System.Windows.Point pLowerLeft = new System.Windows.Point(0, 0);
+                System.Windows.Point pTopLeft = new System.Windows.Point(0, 0);
                 // Windows client coordinates start at the top-left, so screen (0,0) maps to the
-                // world top-left corner and the full screen size maps to the bottom-right,
-                // whatever the variable names say.
-                System.Windows.Point pUpperRight = new System.Windows.Point((int)screenSize.X, (int)screenSize.Y);
-                Point3d dLowerLeft = editor.PointToWorld(pLowerLeft, 0);
-                Point3d dUpperRight = editor.PointToWorld(pUpperRight, 0);
+                // world top-left corner and the full screen size maps to the bottom-right.
+                System.Windows.Point pBottomRight = new System.Windows.Point((int)screenSize.X, (int)screenSize.Y);
+                Point3d dTopLeft = editor.PointToWorld(pTopLeft, 0);
+                Point3d dBottomRight = editor.PointToWorld(pBottomRight, 0);
 
                 Vector3d vViewDir = editor.GetCurrentView().ViewDirection;
                 vViewDir = vViewDir.GetNormal();
@@ -514,17 +513,17 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 Vector3d vWorldZ = Vector3d.ZAxis;
                 double viewShift = (Math.Sin(vViewDir.GetAngleTo(vWorldZ)) * (screenSize.Y / 2));
 
-                string minX = ""; string maxX = "";
+                string lowerLeft = ""; string upperRight = "";
                 // The result reads "minX, minY,maxX, maxY", each value rounded to 4 decimals, with
                 // a decimal point in any culture. A plan view spanning X 100..200 and Y 50..110
                 // gives "100, 50,200, 110". In 3D mode the Y range is widened by viewShift at both
                 // ends.
                 if (UserSettings.Is3D)
-                { minX = FormattableString.Invariant($"{Math.Round(dLowerLeft.X, 4)}, {Math.Round(dUpperRight.Y - viewShift, 4)}"); maxX = FormattableString.Invariant($"{Math.Round(dUpperRight.X, 4)}, {Math.Round(dLowerLeft.Y + viewShift, 4)}"); }
+                { lowerLeft = FormattableString.Invariant($"{Math.Round(dTopLeft.X, 4)}, {Math.Round(dBottomRight.Y - viewShift, 4)}"); upperRight = FormattableString.Invariant($"{Math.Round(dBottomRight.X, 4)}, {Math.Round(dTopLeft.Y + viewShift, 4)}"); }
                 else
-                { minX = FormattableString.Invariant($"{Math.Round(dLowerLeft.X, 4)}, {Math.Round(dUpperRight.Y, 4)}"); maxX = FormattableString.Invariant($"{Math.Round(dUpperRight.X, 4)}, {Math.Round(dLowerLeft.Y, 4)}"); }
+                { lowerLeft = FormattableString.Invariant($"{Math.Round(dTopLeft.X, 4)}, {Math.Round(dBottomRight.Y, 4)}"); upperRight = FormattableString.Invariant($"{Math.Round(dBottomRight.X, 4)}, {Math.Round(dTopLeft.Y, 4)}"); }
 
-                return minX + "," + maxX;
+                return lowerLeft + "," + upperRight;
             }
             catch (Exception ex)
             {

@@ -521,8 +521,8 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// <returns>The bounding box as a string.</returns>
         private string GetBoundingBoxPlainAutoCAD()
         {
-            var database = _document.Editor;
-            var currentView = database.GetCurrentView();
+            var editor = _document.Editor;
+            var currentView = editor.GetCurrentView();
 
             // The corners are the view centre plus or minus half the width and height. For
             // example, centre (1000,500) with width 400 and height 200 gives "800, 400, 1200,
@@ -548,17 +548,17 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// <returns>The transformed point as an MgCoordinate.</returns>
         private static MgCoordinate TransformCurrentToLL84(Point3d WorldPoint, string srswkt)
         {
-            var mapServiceCs = new MgCoordinateSystemFactory();
+            var factory = new MgCoordinateSystemFactory();
             // The WKT is converted to a catalog code, and the point is transformed from that
             // system to the catalog's "LL84" entry. A new factory and catalog lookup are made on
             // every call.
-            var sourceEpsg = mapServiceCs.ConvertWktToCoordinateSystemCode(srswkt);
-            var ccFac = mapServiceCs.GetCatalog();
-            var coordSysD = ccFac.GetCoordinateSystemDictionary();
-            var sourceCs = coordSysD.GetCoordinateSystem(sourceEpsg);
-            var targetCs = coordSysD.GetCoordinateSystem("LL84");
-            var fromECoordTrans = mapServiceCs.GetTransform(sourceCs, targetCs);
-            MgCoordinate latlon = fromECoordTrans.Transform(WorldPoint.X, WorldPoint.Y, WorldPoint.Z);
+            var sourceCode = factory.ConvertWktToCoordinateSystemCode(srswkt);
+            var catalog = factory.GetCatalog();
+            var dictionary = catalog.GetCoordinateSystemDictionary();
+            var sourceCs = dictionary.GetCoordinateSystem(sourceCode);
+            var targetCs = dictionary.GetCoordinateSystem("LL84");
+            var transform = factory.GetTransform(sourceCs, targetCs);
+            MgCoordinate latlon = transform.Transform(WorldPoint.X, WorldPoint.Y, WorldPoint.Z);
 
             return latlon;
         }
