@@ -39,20 +39,20 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                     trans.AddNewlyCreatedDBObject(btr, true);
 
                     double divider = 4;
-                    double widthToRedue = 0.2;
+                    double widthToReduce = 0.2;
                     double heightToReduce = 1.2;
                     double lengthToReduce = 2;
 
                     // Each size is divided by 4: the narrow edge is 0.2/4 = 0.05 wide at y = 0,
                     // and the wide edge is 2/4 = 0.5 wide at y = 1.2/4 = 0.3.
-                    double widthToRedueDivider = widthToRedue / divider;
+                    double widthToReduceDivided = widthToReduce / divider;
                     double lengthToReduceDivided = lengthToReduce / divider;
                     double heightToReduceDivided = heightToReduce / divider;
 
                     // The narrow edge sits on the block origin, so the insertion point is the tip
                     // of the cone and the cone opens along +Y.
-                    Point3d topLeft = new Point3d(-widthToRedueDivider / 2, 0, zCoordinate);
-                    Point3d topRight = new Point3d(widthToRedueDivider / 2, 0, zCoordinate);
+                    Point3d topLeft = new Point3d(-widthToReduceDivided / 2, 0, zCoordinate);
+                    Point3d topRight = new Point3d(widthToReduceDivided / 2, 0, zCoordinate);
                     Point3d bottomRight = new Point3d(lengthToReduceDivided / 2, heightToReduceDivided, zCoordinate);
                     Point3d bottomLeft = new Point3d(-lengthToReduceDivided / 2, heightToReduceDivided, zCoordinate);
 
@@ -112,8 +112,8 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                         if (blockTable.Has(blockName) == true)
                         {
                             btrId = blockTable[blockName];
-                            var bTblockTableRecord = erasetr.GetObject(btrId, OpenMode.ForWrite) as BlockTableRecord;
-                            RemoveBlockReferences(db, erasetr, bTblockTableRecord.ObjectId);
+                            var blockTableRecord = erasetr.GetObject(btrId, OpenMode.ForWrite) as BlockTableRecord;
+                            RemoveBlockReferences(db, erasetr, blockTableRecord.ObjectId);
                         }
                         // This also commits when the block is missing, and in that case nothing
                         // has changed.

@@ -136,15 +136,15 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                             if (blockTable.Has(blockName) == true)
                             {
                                 btrId = blockTable[blockName];
-                                var bTblockTableRecord = erasetr.GetObject(btrId, OpenMode.ForWrite) as BlockTableRecord;
-                                RemoveBlockReferences(db, erasetr, bTblockTableRecord.ObjectId);
+                                var blockTableRecord = erasetr.GetObject(btrId, OpenMode.ForWrite) as BlockTableRecord;
+                                RemoveBlockReferences(db, erasetr, blockTableRecord.ObjectId);
                                 // Anonymous and layout records are never erased, whatever
                                 // eraseDefinition is.
-                                if (!bTblockTableRecord.IsAnonymous && !bTblockTableRecord.IsLayout)
+                                if (!blockTableRecord.IsAnonymous && !blockTableRecord.IsLayout)
                                 {
                                     if (eraseDefinition)
                                     {
-                                        bTblockTableRecord.Erase();
+                                        blockTableRecord.Erase();
                                     }
                                 }
                             }
