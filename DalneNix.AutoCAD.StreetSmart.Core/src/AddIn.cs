@@ -555,7 +555,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 }
                 // The type is checked by its simple name and not by an is-test. A subclass of
                 // RibbonToggleButton with a different name is therefore not toggled.
-                if (ribbonItem.GetType().Name.ToString() == "RibbonToggleButton")
+                if (ribbonItem.GetType().Name == "RibbonToggleButton")
                 {
                     // The same item is looked up a second time and cast. This relies on FindItem
                     // returning the same toggle button as the lookup above.
@@ -672,7 +672,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 }
                 // Items that are not toggle buttons always report false. So do missing panels or
                 // missing buttons.
-                if (ribbonItem.GetType().Name.ToString() == "RibbonToggleButton")
+                if (ribbonItem.GetType().Name == "RibbonToggleButton")
                 {
                     returnValue = ((RibbonToggleButton)ribbonPanel.FindItem(ButtonInternalName, true)).IsChecked;
                 }
@@ -1108,8 +1108,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 if (parameter is Autodesk.Windows.RibbonToggleButton)
                 {
                     var ribbonButton = parameter as Autodesk.Windows.RibbonToggleButton;
-                    var userSettings = new UserSettings();
-                    AddInCommands.StreetSmartRecordings((ribbonButton).IsChecked);
+                    AddInCommands.StreetSmartRecordings(ribbonButton.IsChecked);
                 }
             }
 

@@ -220,7 +220,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
                 // The exact runtime type name is compared, so only a RibbonToggleButton itself
                 // matches, not a subclass. Other button types leave the result false.
-                if (item.GetType().Name.ToString() == "RibbonToggleButton")
+                if (item.GetType().Name == "RibbonToggleButton")
                 {
                     RibbonToggleButton RibBtnToggle = (RibbonToggleButton)RibPanel.FindItem(ButtonInternalName, true);
                     if (RibBtnToggle.IsChecked != Toggle)
@@ -274,7 +274,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 RibbonPanel RibPanel = RibCont.FindPanel(PanelInternalName, false);
                 RibbonItem item = RibPanel.FindItem(ButtonInternalName, true);
 
-                if (item.GetType().Name.ToString() == "RibbonToggleButton")
+                if (item.GetType().Name == "RibbonToggleButton")
                 {
                     RibbonToggleButton RibBtnToggle = (RibbonToggleButton)RibPanel.FindItem(ButtonInternalName, true);
                     res = RibBtnToggle.IsChecked;
@@ -612,8 +612,6 @@ namespace DalneNix.AutoCAD.StreetSmart
                 if (parameter is RibbonToggleButton)
                 {
                     RibbonToggleButton toggleButton = parameter as RibbonToggleButton;
-                    UserSettings _settings = new UserSettings();
-
                     AddInCommands.StreetSmartRecordings(toggleButton.IsChecked);
 
                 }

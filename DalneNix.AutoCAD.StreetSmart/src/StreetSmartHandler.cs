@@ -10,7 +10,6 @@ using DalneNix.AutoCAD.StreetSmart.Settings;
 using DalneNix.AutoCAD.StreetSmart.ViewModels;
 using DalneNix.AutoCAD.StreetSmart.Forms;
 using System.Windows.Interop;
-using System.Threading;
 using System.Windows;
 using System.Timers;
 
@@ -113,7 +112,6 @@ namespace DalneNix.AutoCAD.StreetSmart
 
                 if (!toggle)  // release recordings
                 {
-                    CancellationTokenSource ctsRec = new CancellationTokenSource();
                     _recordingsViewModel.ReleaseRecordings();
                     ConeState.HideWithRecordings();
                 }

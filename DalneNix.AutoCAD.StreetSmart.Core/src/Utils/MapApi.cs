@@ -62,8 +62,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
             MgCoordinateSystemFactory csFactory = new MgCoordinateSystemFactory();
             // Prefixes the numeric code returned by MapGuide, so a code of 4326 becomes
             // "EPSG:4326".
-            string result =  "EPSG:" + csFactory.ConvertWktToEpsgCode(srswkt).ToString() ;
-            return result;
+            return "EPSG:" + csFactory.ConvertWktToEpsgCode(srswkt);
         }
         
         /// <summary>

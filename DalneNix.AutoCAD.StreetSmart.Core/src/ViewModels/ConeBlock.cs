@@ -1,7 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DalneNix.AutoCAD.StreetSmart.Utils;
 using Autodesk.AutoCAD.Colors;
@@ -98,15 +97,13 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             {
                 Document doc = Application.DocumentManager.MdiActiveDocument;
                 Database db = doc.Database;
-                Editor ed = doc.Editor;
                 ObjectId btrId = ObjectId.Null;
                 // Changing the database from outside a command context needs a document lock.
-                Database database = Application.DocumentManager.MdiActiveDocument.Database;
                 // first lock the document
                 using (Application.DocumentManager.MdiActiveDocument.LockDocument())
                 {
                     // then start a transaction for changing database objects
-                    using (Transaction erasetr = database.TransactionManager.StartTransaction())
+                    using (Transaction erasetr = db.TransactionManager.StartTransaction())
                     {
                         BlockTable blockTable = erasetr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
                         if (blockTable.Has(blockName) == true)

@@ -19,7 +19,6 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
 
         public HelpViewModel(UserSettings _userSettings)
         {
-            userSettings = new UserSettings();
             userSettings = _userSettings;
             ShowHelpFile();
         }

@@ -1,7 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using DalneNix.AutoCAD.StreetSmart.Utils;
 using Autodesk.AutoCAD.Colors;
@@ -100,10 +99,6 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 Utils.Logger.LogAction(Logger.LogLev.LogError,"Unexpected Error CreateBlockWithHatch: "+e.Message);
                 throw;
             }
-                               
-            
-
-            return;
         }
 
 
@@ -117,9 +112,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             {
                 Document doc = Application.DocumentManager.MdiActiveDocument;
                 Database db = doc.Database;
-                Editor ed = doc.Editor;
                 ObjectId btrId = ObjectId.Null;
-                Database database = Application.DocumentManager.MdiActiveDocument.Database;
 
                 // The wait runs before the lock is taken. When it does not report ready, the lock
                 // is still taken but nothing is changed.
@@ -130,7 +123,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                     if (readyForLock)
                     {
                         // then start a transaction for changing database objects
-                        using (Transaction erasetr = database.TransactionManager.StartTransaction())
+                        using (Transaction erasetr = db.TransactionManager.StartTransaction())
                         {
                             BlockTable blockTable = erasetr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable;
                             if (blockTable.Has(blockName) == true)

@@ -136,7 +136,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 // The map is fetched here only when none is cached, but GetCurrentMapEPSGCode
                 // below reassigns _currentMap on every load.
                 if (_currentMap == null)
-                { _currentMap = AcMapMap.GetCurrentMap(); };
+                { _currentMap = AcMapMap.GetCurrentMap(); }
                 _document = AcApp.DocumentManager.MdiActiveDocument;
                 if (_document == null) return;
 
@@ -310,7 +310,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                             f.GeometryTranslator(targetWkt);
                         }
                         await Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(
-                            new Func<object, Task>(doneFeatures), null);
+                            doneFeatures, null);
                     }
                     else
                     {
@@ -419,7 +419,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                             MarkerBlock.EraseBlockReferences("Marker", true);
 
                             bool transactionFinished = AutoCADHelpers.WaitForTransactionToFinish(document, 100, 5000);
-                            using (var docLock = document.LockDocument())
+                            using (document.LockDocument())
                             {
                                 if (transactionFinished)
                                 {
@@ -473,14 +473,14 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                             }
                         }
 
-                        await Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(new Func<object, Task>(done), null);
+                        await Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.ExecuteInCommandContextAsync(done, null);
 
                     }
                     else
                     {
                         MessageBox.Show("Cannot connect to the WFS, please check the credetials within the settings",
                             "Error calling WFS service", MessageBoxButton.OK, MessageBoxImage.Error);
-                        Console.WriteLine("Error calling WFS service: " + response.StatusCode.ToString());
+                        Console.WriteLine("Error calling WFS service: " + response.StatusCode);
                     }
                 }
             }
@@ -542,8 +542,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             MgCoordinateSystem src = dictionary.GetCoordinateSystem(RuntimeCSCode);
             MgCoordinateSystem dest = dictionary.GetCoordinateSystem("LL84");
             MgTransform transform = factory.GetTransform(src, dest);
-            MgCoordinate resultTransform = transform.Transform(WorldPoint.X, WorldPoint.Y, WorldPoint.Z);
-            return resultTransform;
+            return transform.Transform(WorldPoint.X, WorldPoint.Y, WorldPoint.Z);
         }
 
         #endregion
@@ -567,8 +566,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     if (currentViewScale < UserSettings.RecordingsScale)
                     {
-                        string msg = $"UpdateViewHandler: reloading recordings, scale={currentViewScale:F1}";
-                        Logger.LogAction(Logger.LogLev.LogDebug, msg);
+                        Logger.LogAction(Logger.LogLev.LogDebug, $"UpdateViewHandler: reloading recordings, scale={currentViewScale:F1}");
                         await LoadRecordingsWithDebounceAsync();
                         // Scale and extent are recorded once the call returns, even when the
                         // debounce dropped the load.
@@ -602,8 +600,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 {
                     if (currentViewScale < UserSettings.RecordingsScale)
                     {
-                        string msg = $"UpdateCommandHandlerAsync: reloading recordings, scale={currentViewScale:F1}";
-                        Logger.LogAction(Logger.LogLev.LogDebug, msg);
+                        Logger.LogAction(Logger.LogLev.LogDebug, $"UpdateCommandHandlerAsync: reloading recordings, scale={currentViewScale:F1}");
                         await System.Threading.Tasks.Task.Delay(500);
                         await LoadRecordingsAsync();
                         _viewScale = Math.Round(currentViewScale, 0);

@@ -62,8 +62,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Settings
 
         public string convertSettings(List<ApplicationSettings> _Settings)
         {
-            string convertToString    = JsonConvert.SerializeObject(_Settings);
-            return convertToString;
+            return JsonConvert.SerializeObject(_Settings);
         }
 
         /// <summary>

@@ -20,7 +20,6 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
         /// </summary>
         public HelpViewModel(UserSettings _userSettings)
         {
-            userSettings = new UserSettings();
             userSettings = _userSettings;
             ShowHelpFile();
         }
