@@ -147,7 +147,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 if (string.IsNullOrEmpty(ms) || ms.Length < 7)
                 {
                     MessageBox.Show("Please select a valid coordinate system", "Coordinate system is invalid", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    AddIn.ToggleButton("AMP_PANEL_ID", "AMP_BUTTON_Recordings", false);
+                    AddIn.ToggleButton(AddIn.PanelInternalName, AddIn.ButtonInternalNameRecordings, false);
                     ReleaseRecordings();
                     Logger.LogAction(Logger.LogLev.LogError, "No valid coordinatesystem found");
                     return;
@@ -342,7 +342,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
                 if (string.IsNullOrEmpty(epsgcode))
                 {
                     MessageBox.Show("Please configure a valid EPSG code in the application settings.", "Coordinate System Missing", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    AddIn.ToggleButton("AMP_PANEL_ID", "AMP_BUTTON_Recordings", false);
+                    AddIn.ToggleButton(AddIn.PanelInternalName, AddIn.ButtonInternalNameRecordings, false);
                     ReleaseRecordings();
                     Logger.LogAction(Logger.LogLev.LogError, "No valid EPSG code found.");
                     return;

@@ -142,7 +142,7 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             {
                 MessageBox.Show("Please select a valid coordinate system", "Coordinate system is invalid", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 // The ribbon button is switched off so it does not show recordings as active.
-                AddIn.ToggleButton("AMP_PANEL_ID", "AMP_BUTTON_Recordings", false);
+                AddIn.ToggleButton(AddIn.PanelInternalName, AddIn.ButtonInternalNameRecordings, false);
 
                 Logger.LogAction(Logger.LogLev.LogError, "No valid coordinatesystem found");
                 return;
