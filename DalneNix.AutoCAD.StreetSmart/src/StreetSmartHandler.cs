@@ -32,7 +32,7 @@ namespace DalneNix.AutoCAD.StreetSmart
         private static CoordinateSystemWindow _coordinateSystemWindow;
         private static CoordinateSystemViewModel _coordinateSystemViewModel;
         private static MessageHandlerWindow _messageHandlerWindow;
-        private static MeasurementsViewModel _measurmentsViewModel;
+        private static MeasurementsViewModel _measurementsViewModel;
         private static OverlayViewModel _overlayViewModel;
         private static HelpViewModel _helpViewModel;
 
@@ -186,8 +186,8 @@ namespace DalneNix.AutoCAD.StreetSmart
                 _messageHandlerWindow = new MessageHandlerWindow();
                 // A new view model per call, so no measurement state carries over from an earlier
                 // call.
-                _measurmentsViewModel = new MeasurementsViewModel(Messagehandler);
-                _measurmentsViewModel.measurement = toggle;
+                _measurementsViewModel = new MeasurementsViewModel(Messagehandler);
+                _measurementsViewModel.measurement = toggle;
 
             }
             catch (System.Exception exc)
