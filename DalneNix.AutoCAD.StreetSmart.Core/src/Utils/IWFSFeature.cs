@@ -25,8 +25,8 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
         /// </summary>
         void SetAttribute(string attributeName, object attributeValue);
         /// <summary>
-        /// One overload takes a GeoAPI transformation, the other a target coordinate system given
-        /// as WKT text.
+        /// TranslateCoordinates takes a ProjNET transformation, GeometryTranslator a target
+        /// coordinate system given as WKT text.
         /// </summary>
         void TranslateCoordinates(ICoordinateTransformation transformation);
         void GeometryTranslator(string targetWkt);
