@@ -391,7 +391,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 Autodesk.Windows.ComponentManager.ItemInitialized += ComponentManager_ItemInitialized;
                 // This records that ItemInitialized was subscribed, so CreateRibbon knows to
                 // unsubscribe from it later.
-                ribbonInitialized = true;
+                itemInitializedHandlerAttached = true;
                 HookIdleHandler();
             }
             else
@@ -426,7 +426,7 @@ namespace DalneNix.AutoCAD.StreetSmart
             AddIn.messagehandler?.Dispose();
         }
 
-        private bool ribbonInitialized = false;
+        private bool itemInitializedHandlerAttached = false;
         private bool idleHandlerAttached;
         private bool themeHandlerAttached;
 
@@ -582,7 +582,7 @@ namespace DalneNix.AutoCAD.StreetSmart
         /// </summary>
         /// <param name="PanelInternalName">Name of the panel internal.</param>
         /// <param name="ButtonInternalName">Name of the button internal.</param>
-        public static void ThemeButton(string PanelInternalName, string ButtonInternalName, string RibbonImageLarge, string _isDark)
+        public static void ThemeButton(string PanelInternalName, string ButtonInternalName, string RibbonImageLarge, string themeSuffix)
         {
             try
             {
@@ -597,7 +597,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                         // For example, "measure32" with "_Dark" gives "measure32_Dark.png". Both
                         // the pack resource and the Images folder must hold a file with exactly
                         // that name.
-                        string imageFileName = RibbonImageLarge + _isDark + ".png";
+                        string imageFileName = RibbonImageLarge + themeSuffix + ".png";
                         BitmapImage bitmap = null;
                         
                         // Try pack URI approach first
@@ -644,7 +644,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                     }
                     catch (System.Exception ex)
                     {
-                        Logger.LogAction(Logger.LogLev.LogError, "ThemeButton: Failed to load image " + RibbonImageLarge + _isDark + ".png: " + ex.Message);
+                        Logger.LogAction(Logger.LogLev.LogError, "ThemeButton: Failed to load image " + RibbonImageLarge + themeSuffix + ".png: " + ex.Message);
                     }
                 }
             }
@@ -975,7 +975,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 }
 
                 // De-subscribe from the ItemInitialized event if we used it
-                if (ribbonInitialized == true)
+                if (itemInitializedHandlerAttached == true)
                 {
                     Autodesk.Windows.ComponentManager.ItemInitialized -= ComponentManager_ItemInitialized;
                 }
@@ -995,22 +995,22 @@ namespace DalneNix.AutoCAD.StreetSmart
 
         public void CheckTheme()
         {
-            var isDark = "";
+            var themeSuffix = "";
             // COLORTHEME 0 is AutoCAD's dark theme, so it gives the "_Dark" suffix; any other
             // value leaves the suffix empty and the light icon is used. For example, "settings32"
             // with 0 becomes "settings32_Dark.png", and with 1 it becomes "settings32.png".
             if (Convert.ToInt16(Application.GetSystemVariable("COLORTHEME")) == 0)
             {
-                isDark = "_Dark";
+                themeSuffix = "_Dark";
             }
             // Apply theme to all buttons
-            ThemeButton(PanelInternalName, ButtonInternalNameRecordings, RibbonImageLargeRecordings, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameCoordSystem, RibbonImageLargeCoordSystem, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameSettings, RibbonImageLargeSettings, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmart, RibbonImageLargeStreetSmart, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameMeasurement, RibbonImageLargeMeasurement, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameOverlay, RibbonImageLargeOverlay, isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmartHelp, RibbonImageLargeStreetSmartHelp, isDark);
+            ThemeButton(PanelInternalName, ButtonInternalNameRecordings, RibbonImageLargeRecordings, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameCoordSystem, RibbonImageLargeCoordSystem, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameSettings, RibbonImageLargeSettings, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmart, RibbonImageLargeStreetSmart, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameMeasurement, RibbonImageLargeMeasurement, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameOverlay, RibbonImageLargeOverlay, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmartHelp, RibbonImageLargeStreetSmartHelp, themeSuffix);
         }
         /// <summary>
         /// Helper for loading StreetSmart bitmap files from the Images folder.

@@ -152,7 +152,7 @@ namespace DalneNix.AutoCAD.StreetSmart
             {
                 // Create Ribbon on ItemInitialized Event
                 ComponentManager.ItemInitialized += ComponentManager_ItemInitialized;
-                ribbonInitialized = true;
+                itemInitializedHandlerAttached = true;
             }
             else
             {
@@ -162,7 +162,7 @@ namespace DalneNix.AutoCAD.StreetSmart
                 CreateRibbon();
             }
         }
-        bool ribbonInitialized = false;
+        bool itemInitializedHandlerAttached = false;
 
         public void Terminate()
         {
@@ -240,10 +240,10 @@ namespace DalneNix.AutoCAD.StreetSmart
         }
 
         /// <summary>
-        /// _isDark is appended to the image name before ".png". Pass "" for the plain image or
+        /// themeSuffix is appended to the image name before ".png". Pass "" for the plain image or
         /// "_Dark" for the dark one.
         /// </summary>
-        public static void ThemeButton(string PanelInternalName, string ButtonInternalName, string RibbonImageLarge, string _isDark)
+        public static void ThemeButton(string PanelInternalName, string ButtonInternalName, string RibbonImageLarge, string themeSuffix)
         {
             try
             {
@@ -253,7 +253,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
                 // The pack URI loads from this assembly's embedded resources, so the image must be
                 // compiled in as a Resource under Images.
-                item.LargeImage = new BitmapImage(new Uri("pack://application:,,,/DalneNix.AutoCAD.StreetSmart;component/Images/" + RibbonImageLarge + _isDark + ".png"));
+                item.LargeImage = new BitmapImage(new Uri("pack://application:,,,/DalneNix.AutoCAD.StreetSmart;component/Images/" + RibbonImageLarge + themeSuffix + ".png"));
             }
             catch (Autodesk.AutoCAD.Runtime.Exception e)
             {
@@ -497,7 +497,7 @@ namespace DalneNix.AutoCAD.StreetSmart
 
 
                 // Unsubscribe from Event
-                if (ribbonInitialized)
+                if (itemInitializedHandlerAttached)
                 {
                     ComponentManager.ItemInitialized -= ComponentManager_ItemInitialized;
                 }
@@ -511,19 +511,19 @@ namespace DalneNix.AutoCAD.StreetSmart
         // Sets all Buttons Images
         public void CheckTheme()
         {
-            string _isDark = "";
+            string themeSuffix = "";
             short ColorTheme = (short)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("COLORTHEME");
-            if (ColorTheme == 0) { _isDark = "_Dark"; }
+            if (ColorTheme == 0) { themeSuffix = "_Dark"; }
 
             // For example, "location32" with "_Dark" loads Images/location32_Dark.png, so every
             // large image needs both a plain and a "_Dark" file in the assembly resources.
-            ThemeButton(PanelInternalName, ButtonInternalNameRecordings, RibbonImageLargeRecordings, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameCoordSystem, RibbonImageLargeCoordSystem, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameSettings, RibbonImageLargeSettings, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmart, RibbonImageLargeStreetSmart, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameMeasurement, RibbonImageLargeMeasurement, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameOverlay, RibbonImageLargeOverlay, _isDark);
-            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmartHelp, RibbonImageLargeStreetSmartHelp, _isDark);
+            ThemeButton(PanelInternalName, ButtonInternalNameRecordings, RibbonImageLargeRecordings, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameCoordSystem, RibbonImageLargeCoordSystem, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameSettings, RibbonImageLargeSettings, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmart, RibbonImageLargeStreetSmart, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameMeasurement, RibbonImageLargeMeasurement, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameOverlay, RibbonImageLargeOverlay, themeSuffix);
+            ThemeButton(PanelInternalName, ButtonInternalNameStreetSmartHelp, RibbonImageLargeStreetSmartHelp, themeSuffix);
         }
 
         /// <summary>
