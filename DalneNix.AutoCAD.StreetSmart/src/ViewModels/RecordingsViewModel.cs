@@ -186,7 +186,6 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
             }
 
             string wfsRequestUrl = urlBuilder.BuildUrl();
-            string wfsRequestUrlTouseIfGetBBOXFails = "https://atlasapi.cyclomedia.com/recording/wfs?version=1.1.0&service=WFS&Request=GetFeature&typeName=atlas:Recording&srsName=EPSG:4326&BBOX=" + GetBoundingBox() + "&FILTER=<Filter><ogc:PropertyIsNull><ogc:PropertyName>expiredAt</ogc:PropertyName></ogc:PropertyIsNull></Filter>";
             using HttpClient httpClient = new HttpClient();
 
             if (!UserSettings.UseClientId)
@@ -478,7 +477,6 @@ namespace DalneNix.AutoCAD.StreetSmart.ViewModels
 
                 // Calculate the angle between the view direction and the reference vector
                 double angleInRadians = viewDir.GetAngleTo(referenceVector);
-                double angleInDegrees = angleInRadians * (180 / Math.PI);
 
                 // Calculate the vertical offset for x-axis adjustments
                 double yOffset = Math.Sin(angleInRadians) * (ss.Y / 2);
