@@ -112,7 +112,7 @@ namespace OSGeo.MapGuide
         {
             try
             {
-                return (CoordinateSystem)new CoordinateSystemFactory().CreateFromWkt(wkt);
+                return new CoordinateSystemFactory().CreateFromWkt(wkt);
             }
             catch (System.Exception ex)
             {

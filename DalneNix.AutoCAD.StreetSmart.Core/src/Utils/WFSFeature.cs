@@ -97,7 +97,7 @@ namespace DalneNix.AutoCAD.StreetSmart.Utils
                 return;
             try
             {
-                CoordinateSystem targetCs = new CoordinateSystemFactory().CreateFromWkt(targetWkt) as CoordinateSystem;
+                CoordinateSystem targetCs = new CoordinateSystemFactory().CreateFromWkt(targetWkt);
                 if (targetCs == null)
                 {
                     Logger.LogAction(Logger.LogLev.LogError, $"GeometryTranslator: the target WKT is not a coordinate system: {targetWkt}");
